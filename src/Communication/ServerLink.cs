@@ -1,0 +1,98 @@
+using System;
+using System.ServiceModel;
+using System.Configuration;
+using System.ServiceModel.Channels;
+using System.Security;
+using System.Net.Security;
+using System.Xml;
+using System.Threading;
+using ZalvoVel.Objects;
+using ZalvoVel.Interfaces;
+
+using System.ServiceModel.Dispatcher;
+
+namespace ZalvoVel.Communication
+{
+    public static class ServerLink
+    {
+        static ZalvoVel.Interfaces.IObdeRenServer _obdeRenServer = null;
+
+        public static ZalvoVel.Interfaces.IObdeRenServer ObdeRenServer
+        {
+            get
+            {
+                if (_obdeRenServer == null)
+                {
+                    IObdeRenServer Result = null;
+                    NetTcpBinding tcpBinding = new NetTcpBinding();
+                    tcpBinding.Security.Mode = SecurityMode.None;
+
+                    tcpBinding.Security.Transport.ProtectionLevel = ProtectionLevel.None;
+
+
+                    tcpBinding.ReceiveTimeout = new TimeSpan(1, 0, 0, 0); //time business object lives without communication from client
+                    tcpBinding.SendTimeout = new TimeSpan(1, 0, 0, 0); ;
+                    tcpBinding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
+                    tcpBinding.MaxReceivedMessageSize = Int32.MaxValue;
+
+            XmlDictionaryReaderQuotas quotas = new XmlDictionaryReaderQuotas();
+            quotas.MaxStringContentLength = int.MaxValue;
+            quotas.MaxDepth = int.MaxValue;
+            quotas.MaxBytesPerRead = int.MaxValue;
+            quotas.MaxNameTableCharCount = int.MaxValue;
+            quotas.MaxArrayLength = int.MaxValue;
+
+            ChannelFactory<ZalvoVel.Interfaces.IObdeRenServer> channelFactory = new ChannelFactory<ZalvoVel.Interfaces.IObdeRenServer>(tcpBinding, ConfigurationManager.AppSettings["TCPLogicURIBase"]);
+            Result = channelFactory.CreateChannel();
+            return Result;
+                }
+
+                return _obdeRenServer;
+            }
+            set
+            {
+                _obdeRenServer = value;
+            }
+        }
+
+        public static void InitProxy()
+        {
+            bool error = false;
+
+            if (Monitor.TryEnter(syncRoot))
+            {
+                try
+                {
+                }
+                catch (Exception ex)
+                {
+                    StatUtil.HandleException(ex);
+                    error = true;
+                }
+                finally
+                {
+                    Monitor.Exit(syncRoot);
+                }
+
+            }
+            if (error)
+            {
+                try
+                {
+                    ObdeRenServer.GetServiceData(ZalvoVel.Objects.enums.RequestType.DictionaryLookup, null);
+                }
+                catch (Exception ex)
+                {
+                    StatUtil.HandleException(ex);
+                    System.Threading.Thread.Sleep(1000);
+                    InitProxy();
+                }
+            }
+        }
+
+        public static object syncRoot = new object();
+
+    }
+
+    
+}

@@ -6,7 +6,7 @@ using System.Security;
 using System.Net.Security;
 using System.Xml;
 using System.Threading;
-using ZalvoVel.Objects;
+using ZalvoVel;
 using ZalvoVel.Interfaces;
 
 using System.ServiceModel.Dispatcher;
@@ -79,7 +79,7 @@ namespace ZalvoVel.Communication
             {
                 try
                 {
-                    ObdeRenServer.GetServiceData(ZalvoVel.Objects.enums.RequestType.DictionaryLookup, null);
+                    ObdeRenServer.GetServiceData(ZalvoVel.enums.RequestType.DictionaryLookup, null);
                 }
                 catch (Exception ex)
                 {

@@ -1,5 +1,5 @@
 using System.ServiceModel;
-using ZalvoVel.enums;
+using static ZalvoVel.enums;
 using ZalvoVel.Interfaces;
 using System.Configuration;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Data;
 using System.Threading;
@@ -15,6 +16,9 @@ namespace ZalvoVel.SearchIndex
     {
         private static WordsIndex _WordIndex = new WordsIndex();
         public static WordsIndex WordIndex { get { return Indexes._WordIndex; } set { Indexes._WordIndex = value; } }
+
+        private static PhraseIndex _PhraseIndex = new PhraseIndex();
+        public static PhraseIndex PhraseIndex { get { return Indexes._PhraseIndex; } set { Indexes._PhraseIndex = value; } }
 
         private static Dictionary<string, long> MaxRecordID = new Dictionary<string, long>();
 
@@ -190,6 +194,39 @@ namespace ZalvoVel.SearchIndex
             // Reached only when no cancel occurred; a cancelled load returns earlier and leaves
             // the previous index in place.
             WordIndex = localWordIndex;
+        }
+
+        /// <summary>
+        /// Loads the phrase with this ID, or with this text when it is not empty, into PhraseIndex
+        /// with its links. The three tables hold the phrase's rows, the rows of the phrases it links
+        /// to, and the rows of the phrases those link to, as Phrase.ParesTableRow reads them.
+        /// </summary>
+        public static void LoadPhrase(string text, int id)
+        {
+            string rows = "SELECT ID AS BasePhraseID, Text, OwnerID AS PhraseOwnerID, ScoreFactor, RegEx, RegExReplace, LinkedPhraseID, LinkTypeID, LinkStrength, LinkTypeName FROM PhraseRows WHERE ID IN ";
+            string phraseIDs = "(SELECT ID FROM Phrases WHERE ID = @id OR (@text <> '' AND Text = @text))";
+            string linkedIDs = "(SELECT LinkedPhraseID FROM PhraseLinks WHERE PhraseID IN " + phraseIDs + ")";
+            string secondLinkedIDs = "(SELECT LinkedPhraseID FROM PhraseLinks WHERE PhraseID IN " + linkedIDs + ")";
+
+            DataSet ds;
+            using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings["lists"].ConnectionString))
+            using (SqlCommand command = new SqlCommand(rows + phraseIDs + "; " + rows + linkedIDs + "; " + rows + secondLinkedIDs, connection))
+            {
+                command.Parameters.AddWithValue("@id", id);
+                command.Parameters.AddWithValue("@text", text);
+                ds = StatUtil.ExecuteDataset(command);
+            }
+            if (ds.Tables[0].Rows.Count == 0) return;
+
+            int phraseID = (Int32)ds.Tables[0].Rows[0]["BasePhraseID"];
+            Phrase phrase;
+            if (!PhraseIndex.TryGetValue(phraseID, out phrase))
+            {
+                phrase = new Phrase(ds.Tables[0].Rows[0]);
+                PhraseIndex.Add(phraseID, phrase);
+            }
+            foreach (DataRow row in ds.Tables[0].Rows)
+                phrase.ParesTableRow(row, ds, 0);
         }
 
         

@@ -74,7 +74,7 @@ namespace ZalvoVel.RulesHandling
             // DoNot checks record no match either way.
             if ((DoNot && !m.Success) || (!DoNot && m.Success))
             {
-                if (!DoNot) res.RulesFailedMatches.Add(rule.Name, m);
+                if (!DoNot) res.RulesFailedMatches[rule.Name] = m;
                 if ((DoReplace || !string.IsNullOrEmpty(Replace)) && !DoNot)
                 {
                     string replaceWith=Replace;
@@ -88,7 +88,7 @@ namespace ZalvoVel.RulesHandling
                 }
                 return false;
             }else{
-                if(!DoNot) res.RulesPassedMatches.Add(rule.Name, m);
+                if(!DoNot) res.RulesPassedMatches[rule.Name] = m;
                 return true;
             }
         }

@@ -1,0 +1,39 @@
+#!/usr/bin/env bash
+# Starts the stand-ins that the tests and the example need, and returns once they listen:
+# PostgreSQL with the lists database created afresh from db/lists.sql, and the SQL Server
+# stand-in (stubs/SqlServer) on 127.0.0.1:$SQL_PORT. Needs postgresql and the .NET SDK.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+SQL_PORT=${SQL_PORT:-14330}
+RUN=/tmp/zalvovel-standins
+mkdir -p "$RUN"
+
+# Stand-ins left from an earlier start.
+for pid in "$RUN"/*.pid; do
+    [ -e "$pid" ] && { kill "$(cat "$pid")" 2>/dev/null || true; rm -f "$pid"; }
+done
+
+service postgresql start
+runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
+DROP DATABASE IF EXISTS lists WITH (FORCE);
+DROP ROLE IF EXISTS zalvovel;
+CREATE ROLE zalvovel LOGIN PASSWORD 'zalvovel';
+CREATE DATABASE lists OWNER zalvovel;
+SQL
+PGPASSWORD=zalvovel psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U zalvovel -d lists -f db/lists.sql
+
+dotnet build stubs/SqlServer -o "$RUN/SqlServer" -nologo -v q
+nohup dotnet "$RUN/SqlServer/SqlServer.dll" "$SQL_PORT" "Host=127.0.0.1;Username=zalvovel;Password=zalvovel;Database=lists" \
+    > "$RUN/SqlServer.log" 2>&1 &
+echo $! > "$RUN/SqlServer.pid"
+
+wait_for() {
+    for _ in $(seq 120); do
+        (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+        sleep 0.5
+    done
+    echo "nothing listens on 127.0.0.1:$1; see $RUN" >&2
+    return 1
+}
+wait_for "$SQL_PORT"
+echo "stand-ins started: SQL Server on 127.0.0.1:$SQL_PORT"

@@ -32,7 +32,7 @@ namespace ZalvoVel.Communication
 
                     tcpBinding.ReceiveTimeout = new TimeSpan(1, 0, 0, 0); //time business object lives without communication from client
                     tcpBinding.SendTimeout = new TimeSpan(1, 0, 0, 0); ;
-                    tcpBinding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
+                    if (tcpBinding.ReliableSession != null) tcpBinding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
                     tcpBinding.MaxReceivedMessageSize = Int32.MaxValue;
 
             XmlDictionaryReaderQuotas quotas = new XmlDictionaryReaderQuotas();
@@ -63,6 +63,10 @@ namespace ZalvoVel.Communication
             {
                 try
                 {
+                    // The getter makes a new channel while none is kept; keep it and open it with a first call.
+                    _obdeRenServer = null;
+                    _obdeRenServer = ObdeRenServer;
+                    _obdeRenServer.GetServiceData(ZalvoVel.enums.RequestType.DictionaryLookup, null);
                 }
                 catch (Exception ex)
                 {

@@ -51,6 +51,7 @@ namespace ZalvoVel.RulesHandling
                 // After a failure the proxy is re-created and the request retried once. If the
                 // retry also fails, that error is logged and the original exception is thrown.
                 ServerLink.InitProxy();
+                ObdeRenServer = ServerLink.ObdeRenServer;
                 try
                 {
                     DataSet ds = ObdeRenServer.GetServiceData(requestType, objs);

@@ -1,10 +1,12 @@
 #!/usr/bin/env bash
 # Starts the stand-ins that the tests and the example need, and returns once they listen:
-# PostgreSQL with the lists database created afresh from db/lists.sql, and the SQL Server
-# stand-in (stubs/SqlServer) on 127.0.0.1:$SQL_PORT. Needs postgresql and the .NET SDK.
+# PostgreSQL with the lists database created afresh from db/lists.sql, the SQL Server stand-in
+# (stubs/SqlServer) on 127.0.0.1:$SQL_PORT, and the ObdeRen server stand-in (stubs/ObdeRenServer)
+# on net.tcp://127.0.0.1:$OBDEREN_PORT/ObdeRen. Needs postgresql, mono-complete and the .NET SDK.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 SQL_PORT=${SQL_PORT:-14330}
+OBDEREN_PORT=${OBDEREN_PORT:-18090}
 RUN=/tmp/zalvovel-standins
 mkdir -p "$RUN"
 
@@ -22,10 +24,15 @@ CREATE DATABASE lists OWNER zalvovel;
 SQL
 PGPASSWORD=zalvovel psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U zalvovel -d lists -f db/lists.sql
 
-dotnet build stubs/SqlServer -o "$RUN/SqlServer" -nologo -v q
-nohup dotnet "$RUN/SqlServer/SqlServer.dll" "$SQL_PORT" "Host=127.0.0.1;Username=zalvovel;Password=zalvovel;Database=lists" \
+dotnet build stubs/SqlServer -nologo -v q
+nohup dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$SQL_PORT" "Host=127.0.0.1;Username=zalvovel;Password=zalvovel;Database=lists" \
     > "$RUN/SqlServer.log" 2>&1 &
 echo $! > "$RUN/SqlServer.pid"
+
+dotnet build stubs/ObdeRenServer -nologo -v q
+nohup mono stubs/ObdeRenServer/bin/Debug/net48/ObdeRenServer.exe "net.tcp://127.0.0.1:$OBDEREN_PORT/ObdeRen" stubs/ObdeRenServer/dictionary.tsv \
+    > "$RUN/ObdeRenServer.log" 2>&1 &
+echo $! > "$RUN/ObdeRenServer.pid"
 
 wait_for() {
     for _ in $(seq 120); do
@@ -36,4 +43,5 @@ wait_for() {
     return 1
 }
 wait_for "$SQL_PORT"
-echo "stand-ins started: SQL Server on 127.0.0.1:$SQL_PORT"
+wait_for "$OBDEREN_PORT"
+echo "stand-ins started: SQL Server on 127.0.0.1:$SQL_PORT, ObdeRen server on 127.0.0.1:$OBDEREN_PORT"

@@ -153,6 +153,9 @@ public class DatabaseTests
         Assert.Equal(3L, StatUtil.ExecuteScalar(Lists, "SELECT COUNT(*) FROM (VALUES (1), (2), (3)) v WHERE 1 = @one", new SqlParameter("@one", 1)));
         Assert.Equal("", StatUtil.ExecuteScalar("SELECT NULL"));
         Assert.Equal(2, StatUtil.ExecuteDataset("SELECT 1 AS a; SELECT 2 AS b").Tables.Count);
+        SqlCommand command = new SqlCommand("SELECT n FROM (VALUES (1), (2), (3)) v (n) WHERE n > @min");
+        command.Parameters.AddWithValue("@min", 1);
+        Assert.Equal(new[] { 2, 3 }, StatUtil.ExecuteDataTableAtDB("lists", command).Rows.Cast<DataRow>().Select(r => (int)r["n"]));
         Assert.Contains("nosuchtable", Assert.Throws<SqlException>(() => StatUtil.ExecuteScalar("SELECT * FROM nosuchtable")).Message);
     }
 }

@@ -10,11 +10,19 @@ OBDEREN_PORT=${OBDEREN_PORT:-18090}
 RUN=/tmp/zalvovel-standins
 mkdir -p "$RUN"
 
-# Stand-ins left from an earlier start.
+# Stand-ins left from an earlier start (only where the process is still that stand-in).
 for pid in "$RUN"/*.pid; do
-    [ -e "$pid" ] && { kill "$(cat "$pid")" 2>/dev/null || true; rm -f "$pid"; }
+    [ -e "$pid" ] || continue
+    grep -qa "$(basename "$pid" .pid)" "/proc/$(cat "$pid")/cmdline" 2>/dev/null && kill "$(cat "$pid")" || true
+    rm -f "$pid"
 done
 
+# A machine restored with PostgreSQL's socket lock still in place: the lock's PID may now be
+# another process, and PostgreSQL then refuses to start. Where nothing answers, the lock is stale.
+status=0; pg_isready -q || status=$?
+if [ "$status" = 2 ]; then
+    rm -f /var/run/postgresql/.s.PGSQL.*
+fi
 service postgresql start
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 DROP DATABASE IF EXISTS lists WITH (FORCE);

@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Xunit;
 using ZalvoVel;
@@ -73,6 +75,8 @@ public class ObdeRenTests
     {
         ResourceProxy proxy = new ResourceProxy(ServerLink.ObdeRenServer);
         ((ICommunicationObject)proxy.ObdeRenServer).Abort();
+        // Mono's ServiceHost may leave a session that connects at once after another ends unanswered.
+        Thread.Sleep(1000);
 
         Assert.Equal(new[] { "viagra Spam" }, Words(proxy.GetServiceData(enums.RequestType.DictionaryLookup, new object[] { "viagra" }, true)));
     }
@@ -95,6 +99,17 @@ public class ObdeRenTests
         Assert.Equal(new[] { "damn FoulLanguage", "crap FoulLanguage" },
             doc.SelectNodes("/Input/FailedRules/Rule[RuleName='Polite']/Triggers/Trigger").Cast<XmlNode>()
                 .Select(t => t["TriggerText"].InnerText + " " + t["TriggerType"].InnerText));
+    }
+
+    [Fact]
+    public async Task OneProcessGetsAnAnswerToEveryValidation()
+    {
+        // The proxies are kept, as a caller may keep them, so that no channel is collected meanwhile.
+        ResourceProxy[] proxies = Enumerable.Range(1, 12).Select(i => new ResourceProxy(ServerLink.ObdeRenServer)).ToArray();
+        Task<int> failed = Task.Run(() => proxies.Count(proxy => new RulesSet(Rules).Validate("blog", "title", "text", "damn this", DateTime.Now, proxy).FailedRules.Count == 1));
+
+        Assert.Same(failed, await Task.WhenAny(failed, Task.Delay(TimeSpan.FromSeconds(30))));
+        Assert.Equal(12, await failed);
     }
 
     [Fact]

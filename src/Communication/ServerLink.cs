@@ -44,7 +44,7 @@ namespace ZalvoVel.Communication
 
             ChannelFactory<ZalvoVel.Interfaces.IObdeRenServer> channelFactory = new ChannelFactory<ZalvoVel.Interfaces.IObdeRenServer>(tcpBinding, ConfigurationManager.AppSettings["TCPLogicURIBase"]);
             Result = channelFactory.CreateChannel();
-            return Result;
+            _obdeRenServer = Result;
                 }
 
                 return _obdeRenServer;
@@ -63,10 +63,9 @@ namespace ZalvoVel.Communication
             {
                 try
                 {
-                    // The getter makes a new channel while none is kept; keep it and open it with a first call.
+                    // Drop the kept channel; the getter makes and keeps a new one, opened here with a first call.
                     _obdeRenServer = null;
-                    _obdeRenServer = ObdeRenServer;
-                    _obdeRenServer.GetServiceData(ZalvoVel.enums.RequestType.DictionaryLookup, null);
+                    ObdeRenServer.GetServiceData(ZalvoVel.enums.RequestType.DictionaryLookup, null);
                 }
                 catch (Exception ex)
                 {

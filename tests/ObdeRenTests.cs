@@ -17,7 +17,7 @@ public class ObdeRenTests
   <Rule name=""Polite"" ruleType=""Logic"" maxFoulLanguageWords=""1"" maxSpamWords=""2"">
     <FailActions><Action actionType=""blockAndNotify"">Please keep it polite</Action></FailActions>
   </Rule>
-  <Rule name=""Tone"" ruleType=""Logic"" maxFoulLanguageWordsPercent=""20"" />
+  <Rule name=""Tone"" ruleType=""Logic"" maxFoulLanguageWordsPercent=""20"" maxSpamWordsPercent=""10"" />
   <Rule name=""MaskPhone"" ruleType=""RegEx"">
     <RegEx doNot=""false"" doReplace=""true"" find=""\d{3}-\d{4}"" replace=""#"">No phone numbers</RegEx>
   </Rule>
@@ -110,6 +110,15 @@ public class ObdeRenTests
 
         Assert.Same(failed, await Task.WhenAny(failed, Task.Delay(TimeSpan.FromSeconds(30))));
         Assert.Equal(12, await failed);
+    }
+
+    [Fact]
+    public void LogicRuleLimitsCountOnlyTheirOwnWordType()
+    {
+        // One foul word and two spam words are within Polite's limits; one spam word in six is
+        // over Tone's 10%, with no foul words.
+        Assert.True(Validate("comment", "textarea", "damn casino viagra").OverallPassed);
+        Assert.Equal("Tone", Validate("title", "text", "win big at the casino tonight").FailedRules.Values.Single().Name);
     }
 
     [Fact]

@@ -33,7 +33,8 @@ namespace ZalvoVel.RulesHandling
 
         /// <summary>
         /// The server answers a row per dictionary word found in the text, with columns Word and
-        /// WordTypeName. The spam limits are only carried here; TargetControl reads them.
+        /// WordTypeName. The foul-language limits count the FoulLanguage rows and the spam limits
+        /// the Spam rows; all rows are kept for the result.
         /// </summary>
         public override bool Validate(ref string text, ref AnalysisResult res, ResourceProxy resourceproxy)
         {
@@ -42,11 +43,20 @@ namespace ZalvoVel.RulesHandling
             res.RulesDictionaryTexts[Name] = words;
 
             int textWordsCount = Regex.Matches(text, "\\w+").Count;
-            bool rulepasssed = true;
-            if (MaxFoulLanguageWords > -1 && words.Length > MaxFoulLanguageWords) rulepasssed = false;
-            if (MaxFoulLanguageWordsPercent > -1 && textWordsCount > 0 && words.Length * 100.0 / textWordsCount > MaxFoulLanguageWordsPercent) rulepasssed = false;
+            bool rulepasssed = WithinLimits(words, "FoulLanguage", MaxFoulLanguageWords, MaxFoulLanguageWordsPercent, textWordsCount)
+                && WithinLimits(words, "Spam", MaxSpamWords, MaxSpamWordsPercent, textWordsCount);
             HandleAnalysisResult(rulepasssed, ref res);
             return rulepasssed;
+        }
+
+        /// <summary>
+        /// Whether the words of one type stay within their count and their share of the text's words.
+        /// </summary>
+        private static bool WithinLimits(DataRow[] words, string wordTypeName, int max, int maxPercent, int textWordsCount)
+        {
+            int count = words.Count(w => w["WordTypeName"].ToString() == wordTypeName);
+            if (max > -1 && count > max) return false;
+            return maxPercent == -1 || textWordsCount == 0 || count * 100.0 / textWordsCount <= maxPercent;
         }
     }
 }

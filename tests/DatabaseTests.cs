@@ -142,6 +142,13 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void ASelectOfALiteralRunsAsItIs()
+    {
+        Assert.Equal("logged", StatUtil.ExecuteLog("SELECT 'logged'", "lists"));
+        Assert.Equal("x", StatUtil.ExecuteScalar("SELECT 'x'"));
+    }
+
+    [Fact]
     public void StatUtilRunsParameterizedStatementsAndRaisesSqlErrors()
     {
         DataTable table = StatUtil.ExecuteDataTable("SELECT @n * 2 AS twice, @s AS text, NULL::integer AS nothing",

@@ -22,8 +22,9 @@ namespace SqlServerStandIn
         const int PacketSize = 4096;
         // Latin1_General_CI_AS, the collation given for every nvarchar column.
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-        // A bare stored-procedure call, `name` or `name 'a','b',...`, as the library sends them.
-        static readonly Regex ProcedureCall = new Regex(@"^\s*(\w+)((?:\s+'(?:[^']|'')*'(?:\s*,\s*'(?:[^']|'')*')*)?)\s*;?\s*$", RegexOptions.Singleline);
+        // A bare stored-procedure call, `name` or `name 'a','b',...`, as the library sends them; a
+        // statement that begins with a SQL keyword, such as `SELECT 'x'`, is none.
+        static readonly Regex ProcedureCall = new Regex(@"^\s*(?!(?i:select|values|print|begin|commit|rollback)\b)(\w+)((?:\s+'(?:[^']|'')*'(?:\s*,\s*'(?:[^']|'')*')*)?)\s*;?\s*$", RegexOptions.Singleline);
 
         readonly TcpClient client;
         readonly NetworkStream stream;

@@ -41,8 +41,8 @@ namespace ZalvoVel
         {
             get
             {
-                // Until a redirect target is assigned, callers get a fresh placeholder rather than
-                // null; calls forwarded by a redirect phrase therefore hit an empty phrase.
+                // The target is assigned when the redirect link (type 9) is read; until then,
+                // callers get a fresh placeholder rather than null.
                 if (_RedirectPhrase != null)
                     return _RedirectPhrase;
                 else
@@ -79,21 +79,22 @@ namespace ZalvoVel
         }
 
         /// <summary>
-        /// Building fills the field in place, so a reader outside the lock could see it
-        /// half-filled.
+        /// Building fills a new dictionary and sets the field only when it is complete, so a
+        /// reader outside the lock never sees it half-filled.
         /// </summary>
         public void GetPhraseCategories()
         {
-            _PhraseCategories = new Dictionary<Phrase, int>();
-            // Tests Links but reads LinkedPhrases; only ParesTableRow adds both keys together, so
-            // a phrase filled by ParesReader alone would throw here.
+            Dictionary<Phrase, int> categories = new Dictionary<Phrase, int>();
+            // Reads Links, which both ParesReader and ParesTableRow fill, and takes each category
+            // phrase from the index, loading it when needed.
             if (Links.ContainsKey("WP page category"))
             {
-                foreach (KeyValuePair<Phrase, int> kvp in LinkedPhrases["WP page category"])
+                foreach (KeyValuePair<int, int> kvp in Links["WP page category"])
                 {
-                    _PhraseCategories.Add(kvp.Key, kvp.Value);
+                    categories.Add(SearchIndex.Indexes.PhraseIndex.GetOrLoadByID(kvp.Key), kvp.Value);
                 }
             }
+            _PhraseCategories = categories;
         }
         #region TcpLoadingOverride
 
@@ -155,10 +156,11 @@ namespace ZalvoVel
             // An empty or non-numeric column parses to 0, so a row with no link gives type 0.
             int.TryParse(reader["LinkedPhraseID"].ToString(), out LinkedPhraseID);
             int.TryParse(reader["LinkTypeID"].ToString(), out LinkTypeID);
-            // Link type 9 marks a redirect; such a row adds no link.
+            // Link type 9 marks a redirect to the linked phrase; such a row adds no link.
             if (LinkTypeID == 9)
             {
                 IsRedirectPhrase = true;
+                _RedirectPhrase = SearchIndex.Indexes.PhraseIndex.GetOrLoadByID(LinkedPhraseID);
             }
             else
             {
@@ -262,6 +264,7 @@ namespace ZalvoVel
             if (LinkTypeID == 9)
             {
                 IsRedirectPhrase = true;
+                _RedirectPhrase = SearchIndex.Indexes.PhraseIndex.GetOrLoadByID(LinkedPhraseID);
             }
             else
             {

@@ -36,7 +36,7 @@ namespace ZalvoVel
 
         internal static string SafeScriptString(string s)
         {
-            return s.Replace("'", "\\'");
+            return s.Replace("\\", "\\\\").Replace("'", "\\'");
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace ZalvoVel
             }
 
             // Hardcoded fixes
-            sWork = (" " + sWork).Replace(" Prod ", "").Trim();
+            sWork = (" " + sWork).Replace(" Prod ", " ").Trim();
 
             // return it
             return sWork.Replace("  ", " ");
@@ -208,13 +208,13 @@ namespace ZalvoVel
                     sb.Append(dt.Columns[j].ColumnName);
                     sb.Append("\":\"");
                     // Only the XMLDefinition column of the "ownerdata" table also turns single
-                    // quotes into "&quot;". Other values get only backslash and double-quote
-                    // escaping.
+                    // quotes into "&quot;". Other values get backslash, double-quote, line break
+                    // and tab escaping.
                     if (dt.TableName == "ownerdata" && dt.Columns[j].ColumnName == "XMLDefinition")
                     {
-                        sb.Append(dt.Rows[i][j].ToString().Replace("\\", "\\\\").Replace("\"", @"\""").Replace("'", "&quot;"));
+                        sb.Append(dt.Rows[i][j].ToString().Replace("\\", "\\\\").Replace("\"", @"\""").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t").Replace("'", "&quot;"));
                     }
-                    else sb.Append(dt.Rows[i][j].ToString().Replace("\\", "\\\\").Replace("\"", @"\"""));
+                    else sb.Append(dt.Rows[i][j].ToString().Replace("\\", "\\\\").Replace("\"", @"\""").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t"));
 
                     sb.Append("\"");
                     if (j < dt.Columns.Count - 1)
@@ -255,8 +255,8 @@ namespace ZalvoVel
                 for (int j = 0; j < dt.Columns.Count; j++)
                 {
                     sb.Append("<td>");
-                    // Cell text and column names are written to the HTML as they are.
-                    sb.Append(dt.Rows[i][j].ToString());
+                    // Cell text is HTML-encoded; column names are written as they are.
+                    sb.Append(System.Net.WebUtility.HtmlEncode(dt.Rows[i][j].ToString()));
                     sb.Append("</td>");
                 }
                 sb.Append("</tr>");
@@ -311,7 +311,7 @@ namespace ZalvoVel
 
         public static string SafeForOneLineScriptString(string s)
         {
-            string res = s.Replace("\r", "\\r");
+            string res = s.Replace("\\", "\\\\").Replace("\r", "\\r");
             res = res.Replace("\n", "\\n");
             res = res.Replace("\"", "\\\"");
             res = res.Replace("'", "\\'");
@@ -320,7 +320,7 @@ namespace ZalvoVel
 
         public static string SafeForOneLineScript(string s)
         {
-            string res = s.Replace("\r", "\\r");
+            string res = s.Replace("\\", "\\\\").Replace("\r", "\\r");
             res = res.Replace("\n", "\\n");
             res = res.Replace("\"", "\\\"");
             res = res.Replace("'", "\\'");
@@ -344,9 +344,7 @@ namespace ZalvoVel
 
         private static string SafeForXmlAtributeValue(string s)
         {
-            // The backslash is doubled after the quotes were escaped with backslashes, so `"`
-            // becomes `\\"` here, not `\"`.
-            return s.Replace("'", "\\'").Replace("\"", "\\\"").Replace("\\", "\\\\").Replace(">", "&gt;").Replace("<", "&lt;");
+            return System.Security.SecurityElement.Escape(s);
         }
 
         private static string SafeForXmlElementName(string s)

@@ -24,6 +24,8 @@ public class AnalysisResultTests
         // A worse state given by the caller overrides; a milder one does not.
         Assert.EndsWith("f.ObdeRenBlockSpam(1);\n", res.ToJavascript("f.", "4"));
         Assert.EndsWith("f.ObdeRenBlockAndDisplayMandatoryPrompt(1);\n", res.ToJavascript("f.", "1"));
+        // Quotes, backslashes and line breaks stay inside the script's strings.
+        Assert.Contains("f.ObdeRenTextRevised('Hello ###-#### C:\\\\');\n", RulesSetTests.Validate("contact", "message", "textarea", "Hello 555-1234 C:\\").ToJavascript("f."));
     }
 
     [Fact]

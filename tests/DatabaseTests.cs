@@ -102,6 +102,13 @@ public class DatabaseTests
         DataTable links = phrase.GetAllKnowledge(1).Tables["links"];
         Assert.Equal(new[] { "1 WP page category 5 Sports", "1 synonym 3 Soccer", "0 synonym 2 Calcio", "0 WP page category 4 Sports" },
             links.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+
+        // A redirect (link type 9) answers with the categories of the phrase it points to.
+        Scalar("INSERT INTO LinkTypes VALUES (9, 'redirect') ON CONFLICT DO NOTHING");
+        int footy = Phrase("Footy " + Guid.NewGuid());
+        Link(footy, footballID, 9, 1);
+        Indexes.LoadPhrase("", footy);
+        Assert.Equal(new[] { "Sports" }, Indexes.PhraseIndex[footy].PhraseCategories.Keys.Select(p => p.Text));
     }
 
     [Fact]
@@ -139,6 +146,7 @@ public class DatabaseTests
         Assert.False(Indexes.PhraseIndex.ContainsKey(colours));
         Assert.Equal("0 WP page category 7 Colours", string.Join(" ", first.GetAllKnowledge(0).Tables["links"].Rows[0].ItemArray));
         Assert.Equal("Colours", Indexes.PhraseIndex[colours].Text);
+        Assert.Equal(7, first.PhraseCategories[Indexes.PhraseIndex[colours]]);
     }
 
     [Fact]

@@ -14,7 +14,7 @@ public class StatUtilTests
         DataTable items = ds.Tables.Add("item");
         items.Columns.Add("id", typeof(int));
         items.Columns.Add("name");
-        items.Rows.Add(1, "a \"b\" <c>");
+        items.Rows.Add(1, "a \"b\" <c>\t&\n");
         items.Rows.Add(2, DBNull.Value);
         ds.Tables.Add("empty").Columns.Add("x");
         return ds;
@@ -23,21 +23,21 @@ public class StatUtilTests
     [Fact]
     public void Dataset2JsonWritesEachTableAsAnArrayOfRows()
     {
-        Assert.Equal("{\"item\":[{\"id\":\"1\",\"name\":\"a \\\"b\\\" <c>\"},{\"id\":\"2\",\"name\":\"\"}],\"empty\":[]}", StatUtil.Dataset2Json(Items()));
+        Assert.Equal("{\"item\":[{\"id\":\"1\",\"name\":\"a \\\"b\\\" <c>\\t&\\n\"},{\"id\":\"2\",\"name\":\"\"}],\"empty\":[]}", StatUtil.Dataset2Json(Items()));
         Assert.Equal("{}", StatUtil.Dataset2Json(new DataSet()));
     }
 
     [Fact]
     public void DatasetToSimpleXmlStringWritesRowsAsAttributes()
     {
-        Assert.Equal("<my_set><items><item id=\"1\" name=\"a \\\\\"b\\\\\" &lt;c&gt;\"/><item id=\"2\" name=\"\"/></items><emptys></emptys></my_set>",
+        Assert.Equal("<my_set><items><item id=\"1\" name=\"a &quot;b&quot; &lt;c&gt;\t&amp;\n\"/><item id=\"2\" name=\"\"/></items><emptys></emptys></my_set>",
             StatUtil.DatasetToSimpleXmlString(Items()));
     }
 
     [Fact]
     public void DataTable2htmlTableAlternatesRowClasses()
     {
-        Assert.Equal("<table style='width:100%;'><tr><th>id</th><th>name</th></tr><tr class='even'><td>1</td><td>a \"b\" <c></td></tr><tr class='odd'><td>2</td><td></td></tr></table>",
+        Assert.Equal("<table style='width:100%;'><tr><th>id</th><th>name</th></tr><tr class='even'><td>1</td><td>a &quot;b&quot; &lt;c&gt;\t&amp;\n</td></tr><tr class='odd'><td>2</td><td></td></tr></table>",
             StatUtil.DataTable2htmlTable(Items().Tables[0]));
     }
 

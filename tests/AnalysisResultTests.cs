@@ -26,6 +26,8 @@ public class AnalysisResultTests
         Assert.EndsWith("f.ObdeRenBlockAndDisplayMandatoryPrompt(1);\n", res.ToJavascript("f.", "1"));
         // Quotes, backslashes and line breaks stay inside the script's strings.
         Assert.Contains("f.ObdeRenTextRevised('Hello ###-#### C:\\\\');\n", RulesSetTests.Validate("contact", "message", "textarea", "Hello 555-1234 C:\\").ToJavascript("f."));
+        res.OverridenFailedBlockingRuleDescription = "Don't\npost";
+        Assert.Contains("f.ObdeRenAppandResponse('blockAndNotify', 'Don\\'t\\npost');\n", res.ToJavascript("f."));
     }
 
     [Fact]
@@ -49,6 +51,7 @@ public class AnalysisResultTests
         Assert.Equal("Invalid", doc.SelectSingleNode("/Input/ValidationResult").InnerText);
         Assert.Equal("Block submission, Notify user", doc.SelectSingleNode("/Input/RecommendedAction").InnerText);
         Assert.Equal("Hello &lt;a href=\\'x\\'&gt;it\\'s&lt;/a&gt; ###-####", doc.SelectSingleNode("/Input/RevisedText").InnerXml);
+        Assert.Equal("Tom & Jerry", new XmlDocument { InnerXml = RulesSetTests.Validate("contact", "message", "textarea", "Tom & Jerry").ToXML() }.SelectSingleNode("/Input/OriginalText").InnerText);
         XmlNodeList failed = doc.SelectNodes("/Input/FailedRules/Rule");
         Assert.Equal(2, failed.Count);
         Assert.Equal("NoLinks", failed[0].SelectSingleNode("RuleName").InnerText);
@@ -75,6 +78,10 @@ public class AnalysisResultTests
         Assert.Contains("\n\t\tPassed Rule:\tNeedsGreeting\n", text);
 
         Assert.Contains("<tr><td class='caption' >Validation Result</td><td>Invalid</td></tr>", res.ToHTML());
+
+        // A trigger with quotes and a backslash stays one JSON string.
+        res.RulesFailedMatches["MaskPhone"] = System.Text.RegularExpressions.Regex.Match("say \"hi\" C:\\", ".+");
+        Assert.Contains("\"Triggers\":[{\"TriggerText\":\"say \\\"hi\\\" C:\\\\\",\"TriggerType\":\"RegEx\"}]", res.ToJason());
     }
 
     [Fact]

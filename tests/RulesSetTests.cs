@@ -50,7 +50,7 @@ public class RulesSetTests
   <TargetControl id=""comment"" type=""textarea"">
     <RuleReferance name=""Exclaim"" />
     <RuleReferance name=""NoPrices"" />
-    <TargetPage url=""blog/*"" />
+    <TargetPage url=""blog/*"" autoAsign=""true"" />
   </TargetControl>
 </rulePack>";
 
@@ -113,7 +113,9 @@ public class RulesSetTests
         // "sub*" comes first and qualifies explicitly, but "subject" qualifies implicitly.
         Assert.Equal("subject", Validate("contact", "subject", "text", "x").ValidatedControl.Id);
         // Explicit: the page "blog/*" is a pattern.
-        Assert.Equal("comment", Validate("blog/2026/hello", "comment", "textarea", "x").ValidatedControl.Id);
+        TargetControl comment = Validate("blog/2026/hello", "comment", "textarea", "x").ValidatedControl;
+        Assert.Equal("comment", comment.Id);
+        Assert.True(comment.TargetPages["blog/*"].AutoAsign);
         // Loose: id ignoring case, whatever the page and type.
         Assert.Equal("message", Validate("elsewhere", "MESSAGE", "input", "x").ValidatedControl.Id);
     }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.Net;
+using System.Web;
 using System.Text.RegularExpressions;
 
 namespace ZalvoVel.RulesHandling
@@ -310,7 +311,7 @@ namespace ZalvoVel.RulesHandling
             if (!string.IsNullOrEmpty(OverridenFailedBlockingRuleDescription))
             {
                 sb.Append(objectHandle + "ObdeRenClearResponse();\n");
-                sb.Append(objectHandle + "ObdeRenAppandResponse('blockAndNotify', '" + OverridenFailedBlockingRuleDescription + "');\n");
+                sb.Append(objectHandle + "ObdeRenAppandResponse('blockAndNotify', '" + StatUtil.SafeForOneLineScript(OverridenFailedBlockingRuleDescription) + "');\n");
                 sb.Append(objectHandle + "ObdeRenBlockAndDisplayMandatoryPrompt(2);\n");
                 return;
             }
@@ -590,9 +591,9 @@ namespace ZalvoVel.RulesHandling
             else
                 sb.Append("<ValidationResult>Invalid</ValidationResult>");
             sb.Append("<RecommendedAction>" + this.TextFinalAction("") + "</RecommendedAction>");
-            sb.Append("<OriginalText>" + this.OriginalText.Replace("\r","\\r").Replace(">", "&gt;").Replace("<", "&lt;").Replace("\n","\\n").Replace("'", "\\'").Replace("\"", "\\\"") + "</OriginalText>");
+            sb.Append("<OriginalText>" + this.OriginalText.Replace("\r","\\r").Replace("&", "&amp;").Replace(">", "&gt;").Replace("<", "&lt;").Replace("\n","\\n").Replace("'", "\\'").Replace("\"", "\\\"") + "</OriginalText>");
             if (this.RevisedText == null)    this.RevisedText = this.OriginalText;
-            sb.Append("<RevisedText>" + this.RevisedText.Replace("\r", "\\r").Replace(">", "&gt;").Replace("<", "&lt;").Replace("\n", "\\n").Replace("'", "\\'").Replace("\"", "\\\"") + "</RevisedText>");
+            sb.Append("<RevisedText>" + this.RevisedText.Replace("\r", "\\r").Replace("&", "&amp;").Replace(">", "&gt;").Replace("<", "&lt;").Replace("\n", "\\n").Replace("'", "\\'").Replace("\"", "\\\"") + "</RevisedText>");
             sb.Append("<FailedRules>");
             foreach (IRule r in FailedRules.Values)
             {
@@ -600,7 +601,7 @@ namespace ZalvoVel.RulesHandling
                 foreach (RuleAction ra in r.FailActions)
                 {
                     string Notification = StatUtil.SafeForXmlValueAndOneLineScript(ra.Notification);
-                    sb.Append("<RuleAction><ActionType>" + ra.ActionType + "</ActionType><Notification>" + StatUtil.SafeForXmlValueAndOneLineScript(Notification) + "</Notification></RuleAction>");
+                    sb.Append("<RuleAction><ActionType>" + ra.ActionType + "</ActionType><Notification>" + Notification + "</Notification></RuleAction>");
                 }
                 sb.Append("</RuleActions>");
                 sb.Append("<Triggers>");
@@ -629,7 +630,7 @@ namespace ZalvoVel.RulesHandling
                 foreach (RuleAction ra in r.PassActions)
                 {
                     string Notification = StatUtil.SafeForOneLineScript(ra.Notification);
-                    sb.Append("<RuleAction><ActionType>" + ra.ActionType + "</ActionType><Notification>" + StatUtil.SafeForXmlValueAndOneLineScript(Notification) + "</Notification></RuleAction>");
+                    sb.Append("<RuleAction><ActionType>" + ra.ActionType + "</ActionType><Notification>" + StatUtil.SafeForXmlValue(Notification) + "</Notification></RuleAction>");
                 }
                 sb.Append("</RuleActions>");
                 sb.Append("<Triggers>");
@@ -691,7 +692,7 @@ namespace ZalvoVel.RulesHandling
                     {
                         if (counter2 > 0) sb.Append(",");
                         counter2++;
-                        sb.Append("{\"TriggerText\":\"" + row["Word"].ToString() + "\",\"TriggerType\":\"" + row["WordTypeName"] + "\"}");
+                        sb.Append("{\"TriggerText\":\"" + HttpUtility.JavaScriptStringEncode(row["Word"].ToString()) + "\",\"TriggerType\":\"" + row["WordTypeName"] + "\"}");
                     }
                 }
                 if (RulesFailedMatches.ContainsKey(r.Name))
@@ -700,7 +701,7 @@ namespace ZalvoVel.RulesHandling
                     {
                         if (counter2 > 0) sb.Append(",");
                         counter2++;
-                        sb.Append("{\"TriggerText\":\"" + m.Value + "\",\"TriggerType\":\"RegEx\"}");
+                        sb.Append("{\"TriggerText\":\"" + HttpUtility.JavaScriptStringEncode(m.Value) + "\",\"TriggerType\":\"RegEx\"}");
                     }
                 }
                 sb.Append("]");
@@ -731,7 +732,7 @@ namespace ZalvoVel.RulesHandling
                     {
                         if (counter2 > 0) sb.Append(",");
                         counter2++;
-                        sb.Append("{\"TriggerText\":\"" + row["Word"].ToString() + "\",\"TriggerType\":\"" + row["WordTypeName"] + "\"}");
+                        sb.Append("{\"TriggerText\":\"" + HttpUtility.JavaScriptStringEncode(row["Word"].ToString()) + "\",\"TriggerType\":\"" + row["WordTypeName"] + "\"}");
                     }
                 }
                 if (RulesPassedMatches.ContainsKey(r.Name))
@@ -740,7 +741,7 @@ namespace ZalvoVel.RulesHandling
                     {
                         if (counter2 > 0) sb.Append(",");
                         counter2++;
-                        sb.Append("{\"TriggerText\":\"" + m.Value + "\",\"TriggerType\":\"RegEx\"}");
+                        sb.Append("{\"TriggerText\":\"" + HttpUtility.JavaScriptStringEncode(m.Value) + "\",\"TriggerType\":\"RegEx\"}");
                     }
                 }
                 sb.Append("]");

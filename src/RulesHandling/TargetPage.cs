@@ -34,13 +34,15 @@ namespace ZalvoVel.RulesHandling
             }
         }
         /// <summary>
-        /// Throws if the node has no "url" attribute. When the parse fails, AutoAsign stays false.
+        /// Throws if the node has no "url" attribute. AutoAsign comes from the "autoAsign"
+        /// attribute; when it is missing or the parse fails, AutoAsign stays false.
         /// </summary>
         public TargetPage(XmlNode xmlNode)
         {
             this.xmlNode = xmlNode;
             this.Url = xmlNode.Attributes["url"].Value;
-            bool.TryParse(xmlNode.Attributes["url"].Value, out _AutoAsign);
+            if (xmlNode.Attributes["autoAsign"] != null)
+                bool.TryParse(xmlNode.Attributes["autoAsign"].Value, out _AutoAsign);
 
         }
         public TargetPage(string url, bool autoassin)

@@ -54,7 +54,7 @@ namespace ZalvoVel.Logging
                             string path = basepath + "\\" + curr.Year + "\\" + curr.Month + "\\" + curr.Day + "\\" + curr.Hour;
                             if (!Directory.Exists(path))
                             {
-                                curr = curr.AddHours(1);
+                                curr = curr.AddMinutes(59 - curr.Minute);
                             }
                             else
                             {
@@ -69,7 +69,8 @@ namespace ZalvoVel.Logging
                     }
                     if (FileStreams.Count > 0)
                     {
-                        string[] all = FileStreams.Keys.ToArray();
+                        string[] all;
+                        lock (syncRoot) all = FileStreams.Keys.ToArray();
                         for (int i = 0; i < all.Length; i++)
                         {
                             string[] fileparts = all[i].Split('\\');
@@ -80,10 +81,13 @@ namespace ZalvoVel.Logging
                                 String key = all[i];
                                 if (DateTime.Now.Second > 5)
                                 {
-                                    FinalizeLogFile(key);
-                                    if (FileStreams.ContainsKey(key))
+                                    lock (syncRoot)
                                     {
-                                        FileStreams.Remove(key);
+                                        FinalizeLogFile(key);
+                                        if (FileStreams.ContainsKey(key))
+                                        {
+                                            FileStreams.Remove(key);
+                                        }
                                     }
                                 }
                             }
@@ -139,15 +143,18 @@ namespace ZalvoVel.Logging
                 commentspaminst = res.SpamScore;
             }
 
-            data = data.Replace("\r", "\\r").Replace("\n", "\\n");
-            string bytes = DateTime.Now.ToString("yyyyMMddHHmmss") + "\t" + sessionid.ToString() + "\t" + rulessetid.ToString() + "\t" + state + "\t" + ConnectionStringName + "\t" + ownerid + "\t" + domainid + "\t" + page + "\t" + data + "\t" + ip + "\t" + quality + "\t" + descr.Replace('\t', ',') + "\t" + trust + "\t" + linktrust + "\t" + commercialintent + "\t" + commentspaminst;
+            data = data.Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
+            string bytes = DateTime.Now.ToString("yyyyMMddHHmmss") + "\t" + sessionid.ToString() + "\t" + rulessetid.ToString() + "\t" + state + "\t" + ConnectionStringName + "\t" + ownerid + "\t" + domainid + "\t" + page.Replace("\t", "\\t") + "\t" + data + "\t" + ip + "\t" + quality + "\t" + descr.Replace('\t', ',') + "\t" + trust + "\t" + linktrust + "\t" + commercialintent + "\t" + commentspaminst;
 
             byte[] bytes2 = (new UTF8Encoding(true)).GetBytes(bytes + "\r\n");
 
-            string path = GetPathFromSessionid(sessionid);
+            lock (syncRoot)
+            {
+                string path = GetPathFromSessionid(sessionid);
 
-            Logger.currentPath = path;
-            GetFileStreamFromPath(path).Write(bytes2, 0, bytes2.Length);
+                Logger.currentPath = path;
+                GetFileStreamFromPath(path).Write(bytes2, 0, bytes2.Length);
+            }
         }
         private static FileStream GetFileStreamFromPath(string path)
         {
@@ -155,7 +162,7 @@ namespace ZalvoVel.Logging
 
             if (!FileStreams.TryGetValue(path, out fren))
             {
-                lock (path)
+                lock (syncRoot)
                 {
                     if (!FileStreams.TryGetValue(path, out fren))
                     {
@@ -177,11 +184,10 @@ namespace ZalvoVel.Logging
 
             if (lastBuildDirectory != current.ToString("yyyyMMddHH"))
             {
-                lock (lastBuildDirectory)
+                lock (syncRoot)
                 {
                     if (lastBuildDirectory != current.ToString("yyyyMMddHH"))
                     {
-                        lastBuildDirectory = current.ToString("yyyyMMddHH");
 
                         if (!Directory.Exists(basepath + "\\" + current.Year))
                         {
@@ -207,6 +213,9 @@ namespace ZalvoVel.Logging
                         {
                             Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day + "\\" + current.Hour);
                         }
+
+                        // Set once the folders exist, so no other thread skips ahead of them.
+                        lastBuildDirectory = current.ToString("yyyyMMddHH");
                     }
                 }
             }
@@ -336,16 +345,17 @@ namespace ZalvoVel.Logging
                             int prevMinCommentSpamProb = Int32.Parse(temp["highestcommentspamprob"]);
 
 
-                            temp["besttrust"] = trust.ToString();
+                            temp["besttrust"] = Math.Max(prevMaxTrust, trust).ToString();
                             if (prevMinTrust > trust || prevMinTrust == 0) temp["worsttrust"] = trust.ToString(); //check trust min
-                            temp["bestlinktrust"] = linktrust.ToString();
+                            temp["bestlinktrust"] = Math.Max(prevMaxLinkTrust, linktrust).ToString();
                             if (prevMinLinkTrust > linktrust && prevMinLinkTrust >= 0) temp["worstlinktrust"] = linktrust.ToString(); //check min
-                            temp["heighestcommercialintent"] = commercialintent.ToString();
-                            temp["highestcommentspamprob"] = commentspaminst.ToString();
-                            temp["lowestcommentspamprob"] = commentspaminst.ToString();
+                            temp["heighestcommercialintent"] = Math.Max(prevMaxCommercialIntent, commercialintent).ToString();
+                            // prevMinCommentSpamProb holds the highest so far, prevMaxCommentSpamProb the lowest.
+                            temp["highestcommentspamprob"] = Math.Max(prevMinCommentSpamProb, commentspaminst).ToString();
+                            temp["lowestcommentspamprob"] = Math.Min(prevMaxCommentSpamProb, commentspaminst).ToString();
 
-                            temp["worstquality"] = quality.ToString();
-                            temp["bestquality"] = quality.ToString();
+                            temp["worstquality"] = Math.Min(prevMinQuality, quality).ToString();
+                            temp["bestquality"] = Math.Max(prevMaxQuality, quality).ToString();
 
                             temp["text"] = usertext;
                             temp["failedrulesdesc"] = failedrulesdesc;
@@ -426,7 +436,8 @@ namespace ZalvoVel.Logging
                 }
 
                 int ret = 0;
-                if (!Int32.TryParse(returnedID, out ret))
+                // A failed insert returns nothing: the lines then stay in the session's own file.
+                if (returnedID != "" && !Int32.TryParse(returnedID, out ret))
                 {
                     fullpath = basepath + returnedID;
                 }
@@ -460,9 +471,12 @@ namespace ZalvoVel.Logging
         public static void SaveConstantData()
         {
             running = false;
-            foreach (KeyValuePair<string, FileStream> str in FileStreams)
+            lock (syncRoot)
             {
-                FinalizeLogFile(str.Key);
+                foreach (KeyValuePair<string, FileStream> str in FileStreams)
+                {
+                    FinalizeLogFile(str.Key);
+                }
             }
         }
 

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 using ZalvoVel.SkepticClassifier;
 
@@ -33,6 +35,8 @@ public class TextAnalysisTests
 
         Assert.Equal("fish,.,chips,.,done,.,cats,it's,abcdefghijklmnopqrst,.",
             tokenizer.Tokenize("<p>Fish</p><p>chips</p><script>var x = 1;</script>done 3cats it's abcdefghijklmnopqrstuvwxyz", false));
+        // An entity's name is dropped, and an '&' in a tag takes nothing from the words before it.
+        Assert.Equal("tom,.,jerry,it,.,s,.,fun,.,,.", tokenizer.Tokenize("Tom&amp;Jerry it&#39;s <a href='?a=1&b=2;'>fun</a>", false));
     }
 
     [Fact]
@@ -50,18 +54,28 @@ public class TextAnalysisTests
     [Fact]
     public void AddListingCountsPositivesForTheCategoryAndNegativesForForeignOnes()
     {
-        TokenList root = new TokenList(new Dictionary<int, string> { { 1, "sports/football" }, { 2, "cooking" } });
-        TokenList.VisibleCatByIDs = new Dictionary<int, string> { { 1, "sports/football" }, { 2, "cooking" } };
-        TokenList.catsPathParts = new Dictionary<string, string[]> { { "sports/football", new[] { "sports", "football" } }, { "cooking", new[] { "cooking" } } };
-        TokenList.CatTotalPositive = new Dictionary<int, long> { { 1, 0 }, { 2, 0 } };
-        TokenList.CatTotalNegative = new Dictionary<int, long> { { 1, 0 }, { 2, 0 } };
+        // "sports/foot" is football's sibling, not its ancestor.
+        TokenList root = new TokenList(new Dictionary<int, string> { { 1, "sports/football" }, { 2, "cooking" }, { 3, "sports/foot" } });
+        TokenList.VisibleCatByIDs = new Dictionary<int, string> { { 1, "sports/football" }, { 2, "cooking" }, { 3, "sports/foot" } };
+        TokenList.catsPathParts = new Dictionary<string, string[]> { { "sports/football", new[] { "sports", "football" } }, { "cooking", new[] { "cooking" } }, { "sports/foot", new[] { "sports", "foot" } } };
+        TokenList.CatTotalPositive = new Dictionary<int, long> { { 1, 0 }, { 2, 0 }, { 3, 0 } };
+        TokenList.CatTotalNegative = new Dictionary<int, long> { { 1, 0 }, { 2, 0 }, { 3, 0 } };
 
         root.AddListing(1, "Goal kick", 3);
         TokenList leaf = root["goal"]["kick"];
         Assert.Equal(3, leaf.catPosCounts[1]);
         Assert.Equal(0, leaf.catNegCounts[1]);
         Assert.Equal(3, TokenList.CatTotalNegative[2]);
+        Assert.Equal(0, TokenList.CatTotalPositive[3]);
 
+        // A saved and reloaded tree goes on counting where it stopped.
+        using (MemoryStream saved = new MemoryStream())
+        {
+            new BinaryFormatter().Serialize(saved, root);
+            saved.Position = 0;
+            root = (TokenList)new BinaryFormatter().Deserialize(saved);
+        }
+        leaf = root["goal"]["kick"];
         root.AddListing(2, "goal kick", 2);
         Assert.Equal(2, leaf.catPosCounts[2]);
         // Cooking turns positive here: its negatives are seeded from football's 3; football, now

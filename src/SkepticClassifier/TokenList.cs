@@ -44,8 +44,7 @@ namespace ZalvoVel.SkepticClassifier
         { }
 
         /// <summary>
-        /// distinctCatCounts and CachedAnalysisAttributes are not serialized, so they start empty
-        /// after deserialization.
+        /// CachedAnalysisAttributes is not serialized, so it starts empty after deserialization.
         /// </summary>
         protected TokenList(
             System.Runtime.Serialization.SerializationInfo info,
@@ -54,6 +53,7 @@ namespace ZalvoVel.SkepticClassifier
         {
             catPosCounts = (Dictionary<int,long>)info.GetValue("catPosCounts", typeof(Dictionary<int, long>));
             catNegCounts = (Dictionary<int, long>)info.GetValue("catNegCounts", typeof(Dictionary<int, long>));
+            distinctCatCounts = (Dictionary<int, long>)info.GetValue("distinctCatCounts", typeof(Dictionary<int, long>));
             firstExpiriace = (long)info.GetValue("firstExpiriace", typeof(long));
             lastExpiriace = (long)info.GetValue("lastExpiriace", typeof(long));
             ocurances = (long)info.GetValue("ocurances", typeof(long));
@@ -65,6 +65,7 @@ namespace ZalvoVel.SkepticClassifier
         {
             info.AddValue("catPosCounts", catPosCounts, typeof(Dictionary<int, long>));
             info.AddValue("catNegCounts", catNegCounts, typeof(Dictionary<int, long>));
+            info.AddValue("distinctCatCounts", distinctCatCounts, typeof(Dictionary<int, long>));
             info.AddValue("firstExpiriace", firstExpiriace);
             info.AddValue("lastExpiriace", lastExpiriace);
             info.AddValue("ocurances", ocurances);
@@ -112,16 +113,16 @@ namespace ZalvoVel.SkepticClassifier
         bool IsDecendentOf(string catpath, string testpath)
         {
 
-            return testpath.ToLower().StartsWith(catpath.ToLower());
+            return (testpath.ToLower() + "/").StartsWith(catpath.ToLower() + "/");
         }
 
         /// <summary>
-        /// Case-insensitive prefix test; "a/b" counts as an ancestor match of "a" because "a/b"
-        /// starts with "a".
+        /// Case-insensitive test by whole path parts; "a/b" counts as an ancestor match of "a",
+        /// but "a/bc" is no match of "a/b".
         /// </summary>
         bool IsAncesterOf(string catpath, string testpath)
         {
-            return catpath.ToLower().StartsWith(testpath.ToLower());
+            return (catpath.ToLower() + "/").StartsWith(testpath.ToLower() + "/");
         }
 
         /// <summary>

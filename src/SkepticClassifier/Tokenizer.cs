@@ -21,7 +21,7 @@ namespace ZalvoVel.SkepticClassifier
         /// Matches text with or without a scheme. Each match goes to uval, which decides whether to
         /// record it and what to replace it with.
         /// </summary>
-        public const string patternurl = @"(([\w]+:)?//)?(([\d\w]|%[a-fA-f\d]{2,2})+(:([\d\w]|%[a-fA-f\d]{2,2})+)?@)?([\d\w][-\d\w]{0,253}[\d\w]?\.)+[\w]{2,4}(:[\d]+)?(/([-+_~.\d\w]|,|\w|%[a-fA-f\d]{2,2})*)*(\?(&?([-+_~.\d\w\[\]]|%[a-fA-f\d]{2,2})=?)*)?(#([-+_~.\d\w]|%[a-fA-f\d]{2,2})*)?";
+        public const string patternurl = @"(([\w]+:)?//)?(([\d\w]|%[a-fA-F\d]{2,2})+(:([\d\w]|%[a-fA-F\d]{2,2})+)?@)?([\d\w][-\d\w]{0,253}[\d\w]?\.)+[\w]{2,4}(:[\d]+)?(/([-+_~.\d\w]|,|\w|%[a-fA-F\d]{2,2})*)*(\?(&?([-+_~.\d\w\[\]]|%[a-fA-F\d]{2,2})=?)*)?(#([-+_~.\d\w]|%[a-fA-F\d]{2,2})*)?";
         /// <summary>
         /// Matches letters spread out by separators or written-out dots.
         /// </summary>
@@ -521,6 +521,9 @@ namespace ZalvoVel.SkepticClassifier
                 string checkagainstpattern = "".PadRight(10);
 
                 l = new StringBuilder();
+                // Where w, l and laststack stood just after the last '&'.
+                int ampw = 0, ampl = 0;
+                char ampstack = laststack;
                 int i = 0;
                 while (i < text.Length)
                 {
@@ -551,15 +554,17 @@ namespace ZalvoVel.SkepticClassifier
                                 scriptcheck = true;
                             if(scriptcheck && (checkagainstpattern.EndsWith("</script") || checkagainstpattern.EndsWith("</style")))
                                 scriptcheck = false;
-                            // An entity ending in ';' is cut back to its '&' in both builders. The
-                            // length guard keeps this from removing more than the builders hold.
+                            // An entity ending in ';' is cut back, in both builders and in laststack,
+                            // to where they stood just after its '&', so only what its name added goes.
                             if(!scriptcheck && text[i]==';')
                             {
                                 if(checkagainstpattern.Contains("&"))
                                 {
-                                    int chop = checkagainstpattern.Length - checkagainstpattern.IndexOf('&');
-                                    if (w.Length > chop + 1) w.Remove(w.Length - chop, chop);
-                                    if (l.Length > chop + 1) l.Remove(l.Length - chop, chop);
+                                    int chop = w.Length - ampw;
+                                    if (chop > 0) w.Remove(ampw, chop);
+                                    chop = l.Length - ampl;
+                                    if (chop > 0) l.Remove(ampl, chop);
+                                    laststack = ampstack;
                                 }
                             }
                             break;
@@ -577,11 +582,11 @@ namespace ZalvoVel.SkepticClassifier
                                 int w2 = 1;
                                 string tag = "";
                                 bool close = false;
-                                // The tag name is read up to a space or '>'. '/' is dropped from
-                                // the name.
+                                // The tag name is read up to a space or '>' and lowercased. '/' is
+                                // dropped from the name.
                                 while ((i + w2) < text.Length && text[i + w2] != ' ' && text[i + w2] != '>')
                                 {
-                                    if (text[i + w2] != '/') tag = tag + text[i + w2]; else close = true;
+                                    if (text[i + w2] != '/') tag = tag + char.ToLower(text[i + w2]); else close = true;
                                     w2++;
                                 }
                                 if (tag == "div" ||
@@ -694,6 +699,7 @@ namespace ZalvoVel.SkepticClassifier
                     // except with LargestBody, which needs the full text to rank chunks.
                     if (sample && wordcount > samplewordcount && !LargestBody) break;
 
+                    if (text[i] == '&') { ampw = w.Length; ampl = l.Length; ampstack = laststack; }
                     i++;
                 }
 

@@ -41,6 +41,7 @@ namespace ZalvoVel.Communication
             quotas.MaxBytesPerRead = int.MaxValue;
             quotas.MaxNameTableCharCount = int.MaxValue;
             quotas.MaxArrayLength = int.MaxValue;
+            tcpBinding.ReaderQuotas = quotas;
 
             ChannelFactory<ZalvoVel.Interfaces.IObdeRenServer> channelFactory = new ChannelFactory<ZalvoVel.Interfaces.IObdeRenServer>(tcpBinding, ConfigurationManager.AppSettings["TCPLogicURIBase"]);
             Result = channelFactory.CreateChannel();

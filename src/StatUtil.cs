@@ -344,7 +344,7 @@ namespace ZalvoVel
 
         private static string SafeForXmlAtributeValue(string s)
         {
-            return System.Security.SecurityElement.Escape(s);
+            return SafeForXmlValue(s);
         }
 
         private static string SafeForXmlElementName(string s)

@@ -228,8 +228,7 @@ namespace ZalvoVel
             {
                 foreach (KeyValuePair<int, int> linkref in links.Value)
                 {
-                    Phrase plinked = null;
-                    plinked = SearchIndex.Indexes.PhraseIndex.GetOrLoadByID(linkref.Key);
+                    Phrase plinked = SearchIndex.Indexes.PhraseIndex.GetOrLoadByID(linkref.Key);
 
                     tblLinks.Rows.Add(new object[] { depth, links.Key, linkref.Value, plinked.Text });
 
@@ -256,7 +255,7 @@ namespace ZalvoVel
         /// </summary>
         internal void ParesTableRow(DataRow dr, DataSet ds, int px)
         {
-            int LinkedPhraseID = 00;
+            int LinkedPhraseID = 0;
             int LinkTypeID = 0;
             int.TryParse(dr["LinkedPhraseID"].ToString(), out LinkedPhraseID);
             int.TryParse(dr["LinkTypeID"].ToString(), out LinkTypeID);

@@ -95,10 +95,7 @@ namespace ZalvoVel
 
         public static System.Data.DataSet ExecuteDataset(string sqlStatement)
         {
-            // Disposing the inner using also closes this connection, because both names point to
-            // the same object.
-            SqlConnection myConnection = new SqlConnection(ConfigurationManager.ConnectionStrings["lists"].ConnectionString);
-            using (SqlConnection SqlConnection1 = myConnection)
+            using (SqlConnection SqlConnection1 = new SqlConnection(ConfigurationManager.ConnectionStrings["lists"].ConnectionString))
             {
                 SqlConnection1.Open();
                 using (SqlCommand myCommand = new SqlCommand())
@@ -480,7 +477,6 @@ namespace ZalvoVel
 
         public static string ExecuteScalar(string sqlStatement)
         {
-            DataTable dt = new DataTable();
             using (SqlConnection SqlConnection1 = new SqlConnection(ConfigurationManager.ConnectionStrings["lists"].ConnectionString))
             {
                 SqlConnection1.Open();
@@ -501,7 +497,6 @@ namespace ZalvoVel
             // The name "none" turns logging off and returns an empty string without touching the
             // database.
             if (ConnectionStringName == "none") return "";
-            DataTable dt = new DataTable();
             using (SqlConnection SqlConnection1 = new SqlConnection(
               ConfigurationManager.ConnectionStrings[ConnectionStringName].ConnectionString))
             {

@@ -15,15 +15,14 @@ namespace ZalvoVel.Communication
 {
     public static class ServerLink
     {
-        static ZalvoVel.Interfaces.IObdeRenServer _obdeRenServer = null;
+        static IObdeRenServer _obdeRenServer = null;
 
-        public static ZalvoVel.Interfaces.IObdeRenServer ObdeRenServer
+        public static IObdeRenServer ObdeRenServer
         {
             get
             {
                 if (_obdeRenServer == null)
                 {
-                    IObdeRenServer Result = null;
                     NetTcpBinding tcpBinding = new NetTcpBinding();
                     tcpBinding.Security.Mode = SecurityMode.None;
 
@@ -31,7 +30,7 @@ namespace ZalvoVel.Communication
 
 
                     tcpBinding.ReceiveTimeout = new TimeSpan(1, 0, 0, 0); //time business object lives without communication from client
-                    tcpBinding.SendTimeout = new TimeSpan(1, 0, 0, 0); ;
+                    tcpBinding.SendTimeout = new TimeSpan(1, 0, 0, 0);
                     if (tcpBinding.ReliableSession != null) tcpBinding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
                     tcpBinding.MaxReceivedMessageSize = Int32.MaxValue;
 
@@ -43,9 +42,8 @@ namespace ZalvoVel.Communication
             quotas.MaxArrayLength = int.MaxValue;
             tcpBinding.ReaderQuotas = quotas;
 
-            ChannelFactory<ZalvoVel.Interfaces.IObdeRenServer> channelFactory = new ChannelFactory<ZalvoVel.Interfaces.IObdeRenServer>(tcpBinding, ConfigurationManager.AppSettings["TCPLogicURIBase"]);
-            Result = channelFactory.CreateChannel();
-            _obdeRenServer = Result;
+            ChannelFactory<IObdeRenServer> channelFactory = new ChannelFactory<IObdeRenServer>(tcpBinding, ConfigurationManager.AppSettings["TCPLogicURIBase"]);
+            _obdeRenServer = channelFactory.CreateChannel();
                 }
 
                 return _obdeRenServer;
@@ -66,7 +64,7 @@ namespace ZalvoVel.Communication
                 {
                     // Drop the kept channel; the getter makes and keeps a new one, opened here with a first call.
                     _obdeRenServer = null;
-                    ObdeRenServer.GetServiceData(ZalvoVel.enums.RequestType.DictionaryLookup, null);
+                    ObdeRenServer.GetServiceData(enums.RequestType.DictionaryLookup, null);
                 }
                 catch (Exception ex)
                 {
@@ -83,12 +81,12 @@ namespace ZalvoVel.Communication
             {
                 try
                 {
-                    ObdeRenServer.GetServiceData(ZalvoVel.enums.RequestType.DictionaryLookup, null);
+                    ObdeRenServer.GetServiceData(enums.RequestType.DictionaryLookup, null);
                 }
                 catch (Exception ex)
                 {
                     StatUtil.HandleException(ex);
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                     InitProxy();
                 }
             }

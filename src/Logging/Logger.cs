@@ -178,8 +178,6 @@ namespace ZalvoVel.Logging
 
         private static string GetPathFromSessionid(string sessionid)
         {
-            String ret = "";
-
             DateTime current = DateTime.Now;
 
             if (lastBuildDirectory != current.ToString("yyyyMMddHH"))
@@ -220,9 +218,7 @@ namespace ZalvoVel.Logging
                 }
             }
 
-            ret = basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day + "\\" + current.Hour + "\\" + current.ToString("mm") + ".txt";
-
-            return ret;
+            return basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day + "\\" + current.Hour + "\\" + current.ToString("mm") + ".txt";
         }
 
         
@@ -278,15 +274,15 @@ namespace ZalvoVel.Logging
                         }
                         String usertext = data[8];
                         String ip = data[9];
-                        int quality = 0; Int32.TryParse((data[10]), out quality);
+                        int quality = 0; Int32.TryParse(data[10], out quality);
                         string failedrulesdesc = data[11];
 
                         //new fields
                         long ts2 = Int64.Parse(ts);
-                        int trust = 0; if (data.Length > 12) Int32.TryParse((data[12]), out trust);
-                        int linktrust = 0; if (data.Length > 13) Int32.TryParse((data[13]), out linktrust);
-                        int commercialintent = 0; if (data.Length > 14) Int32.TryParse((data[14]), out commercialintent);
-                        int commentspaminst = 0; if (data.Length > 15) Int32.TryParse((data[15]), out commentspaminst);
+                        int trust = 0; if (data.Length > 12) Int32.TryParse(data[12], out trust);
+                        int linktrust = 0; if (data.Length > 13) Int32.TryParse(data[13], out linktrust);
+                        int commercialintent = 0; if (data.Length > 14) Int32.TryParse(data[14], out commercialintent);
+                        int commentspaminst = 0; if (data.Length > 15) Int32.TryParse(data[15], out commentspaminst);
 
                         string fullpath = prep + sessionid + ".txt";
                         Dictionary<string, string> temp = null;
@@ -454,8 +450,7 @@ namespace ZalvoVel.Logging
 
         private static string DateStringToDBDateString(string d)
         {
-            string ret = d.Substring(0, 4) + "-" + d.Substring(4, 2) + "-" + d.Substring(6, 2) + " " + d.Substring(8, 2) + ":" + d.Substring(10, 2) + ":" + d.Substring(12, 2);
-            return ret;
+            return d.Substring(0, 4) + "-" + d.Substring(4, 2) + "-" + d.Substring(6, 2) + " " + d.Substring(8, 2) + ":" + d.Substring(10, 2) + ":" + d.Substring(12, 2);
         }
 
         public static void LoadConstantData()
@@ -487,35 +482,35 @@ namespace ZalvoVel.Logging
 
 
             StringBuilder sb = new StringBuilder();
-            sb.Append((char)34);
+            sb.Append('"');
             sb.Append("SessionLog");
-            sb.Append((char)34);
+            sb.Append('"');
             sb.Append(":[");
 
             for (int i = 0; i < lines.Length; i++)
             {
                 sb.Append("{");
 
-                sb.Append((char)34);
+                sb.Append('"');
                 sb.Append("ind");
-                sb.Append((char)34);
+                sb.Append('"');
                 sb.Append(":");
-                sb.Append((char)34);
+                sb.Append('"');
                 sb.Append(ind);
-                sb.Append((char)34);
+                sb.Append('"');
                 sb.Append(",");
 
                 string[] pars = lines[i].Split('\t');
 
                 for (int j = 0; j < pars.Length; j++)
                 {
-                    sb.Append((char)34);
+                    sb.Append('"');
                     sb.Append(parametersnames[j]);
-                    sb.Append((char)34);
+                    sb.Append('"');
                     sb.Append(":");
-                    sb.Append((char)34);
-                    sb.Append(pars[j].Replace(((char)92) + "", "\\\\").Replace(((char)34) + "", "\\\"")).Replace("'", "&quot;");
-                    sb.Append((char)34);
+                    sb.Append('"');
+                    sb.Append(pars[j].Replace("\\", "\\\\").Replace("\"", "\\\"")).Replace("'", "&quot;");
+                    sb.Append('"');
                     sb.Append(",");
                 }
 

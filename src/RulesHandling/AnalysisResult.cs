@@ -87,8 +87,7 @@ namespace ZalvoVel.RulesHandling
         {
             get
             {
-                int res = AnalysisResult.BaseTrustScore(this.ActionRequired);
-                return res;
+                return AnalysisResult.BaseTrustScore(this.ActionRequired);
             }
         }
 
@@ -511,7 +510,7 @@ namespace ZalvoVel.RulesHandling
                     continue;
                 }
                 last_was_cap = false;
-                ret += c.ToString().ToLower(); ;
+                ret += c.ToString().ToLower();
             }
             ret = ret.Trim();
             ret = ret.Substring(0, 1).ToUpper() + ret.Substring(1);
@@ -891,7 +890,7 @@ namespace ZalvoVel.RulesHandling
                             ra.AdjustScore(ref avgQality, pair.Value);
                             break;
                         case "spam":
-                            double temp = (double)spamScore;
+                            double temp = spamScore;
                             ra.AdjustScore(ref temp, pair.Value);
                             spamScore = (int)temp;
                             break;

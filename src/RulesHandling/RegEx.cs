@@ -108,7 +108,7 @@ namespace ZalvoVel.RulesHandling
                 {
                     double perc = 0;
                     double.TryParse(select.TrimEnd(new Char[] { '%' }).Trim(), out perc);
-                    replacement=System.Math.Round((double)text.Length / (double)100 * (double)perc).ToString();
+                    replacement=System.Math.Round((double)text.Length / 100 * perc).ToString();
                 }
                 lfind = lfind.Substring(0, startindex) + replacement + lfind.Substring(endindex+2);
             }

@@ -61,15 +61,15 @@ namespace ZalvoVel.RulesHandling
 
                 // The key is the current count, so results are numbered 0, 1, 2 in the order they
                 // are added.
-                res.PassedRules.Add(res.PassedRules.Count, (IRule)this);
+                res.PassedRules.Add(res.PassedRules.Count, this);
 
             }
             else
             {
 
-                res.FailedRules.Add(res.FailedRules.Count, (IRule)this);
+                res.FailedRules.Add(res.FailedRules.Count, this);
 
-            };
+            }
 
         }
 

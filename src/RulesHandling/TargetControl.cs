@@ -107,8 +107,7 @@ namespace ZalvoVel.RulesHandling
                         MaxSpamWords = rl.MaxSpamWords;
                     }
                 }
-                bool bIrule=irule.Validate(ref text, ref res,resourceproxy);
-                if (bIrule == false) rulepasssed = false;
+                if (irule.Validate(ref text, ref res,resourceproxy) == false) rulepasssed = false;
             }
             res.RevisedText = text;
             res.SummerizeResults();
@@ -173,7 +172,7 @@ namespace ZalvoVel.RulesHandling
                 if (irule is RuleLogic)
                 {
                     RuleLogic rl = (RuleLogic)irule;
-                    bool bIrule = irule.Validate(ref text, ref res, resourceProxy);
+                    if (irule.Validate(ref text, ref res, resourceProxy) == false) rulepasssed = false;
 
                     if (rl.MaxSpamWords > -1 || rl.MaxSpamWordsPercent > -1)
                     {
@@ -181,8 +180,6 @@ namespace ZalvoVel.RulesHandling
                         MaxSpamWordsPercent = rl.MaxSpamWordsPercent;
                         MaxSpamWords = rl.MaxSpamWords;
                     }
-
-                    if (bIrule == false) rulepasssed = false;
                 }
             }
             res.RevisedText = text;

@@ -119,16 +119,14 @@ namespace ZalvoVel.SearchIndex
                 // catches, ending the whole load.
                 string dicname = row["dictionaryname"].ToString().Split('|')[1];
                 long cguid = long.Parse(row["ID"].ToString());
-                string text = row["text"].ToString(); ;
-                string helpertext = "";
+                string text = row["text"].ToString();
                 // Cleaning example: "Buy now!\nfree" becomes "Buy now! free", then "Buy now
                 // free", then "Buy now free". The single Replace pass turns three spaces into two,
                 // so the split below can hold empty entries.
                 text = text.Replace("\n", " ");
                 text = text.Replace("\\n", " ");
-                helpertext = System.Text.RegularExpressions.Regex.Replace(text, "[^a-zA-Z0-9'@ ]", " ");
-                helpertext = helpertext.Replace("  ", " ").Trim();
-                text = helpertext;
+                text = System.Text.RegularExpressions.Regex.Replace(text, "[^a-zA-Z0-9'@ ]", " ");
+                text = text.Replace("  ", " ").Trim();
                 string[] indexes = new string[] { text.ToLower() };
                 string[] split = text.Split(' ');
 
@@ -186,7 +184,7 @@ namespace ZalvoVel.SearchIndex
                         Word currentDicWord = currentDic[curIndex];
                         // Flags are raised on the shared Word, so a key collects flags from every
                         // row indexed under it.
-                        string flag = (((row["DictionaryName"].ToString().Split('|'))[0]));
+                        string flag = row["DictionaryName"].ToString().Split('|')[0];
                         currentDicWord.RaiseFlagByName(flag);
                     }
                 }

@@ -144,7 +144,7 @@ namespace ZalvoVel.SkepticClassifier
             }
             else
             {
-                tokenList.Add(aatoken, x + 1, categoryID); ;
+                tokenList.Add(aatoken, x + 1, categoryID);
             }
         }
 

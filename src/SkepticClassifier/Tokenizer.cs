@@ -501,7 +501,6 @@ namespace ZalvoVel.SkepticClassifier
                 Sample = sample;
                 int bodylength = 0;
                 StringBuilder w = null, l = null;
-                DateTime t = DateTime.Now;
                 w = new StringBuilder(5000);
                 // 'w' means inside a word, ',' means just after a word break, '.' means just after
                 // a sentence mark. Starting at '.' means leading separators emit nothing.
@@ -722,7 +721,7 @@ namespace ZalvoVel.SkepticClassifier
             catch (Exception ex)
             {
                 Response = "err:tokenizing: " + ex.Message;
-                return "err:tokenizing: " + ex.Message;
+                return Response;
             }
         }//Tokenize
 

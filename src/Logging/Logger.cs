@@ -158,21 +158,21 @@ namespace ZalvoVel.Logging
         }
         private static FileStream GetFileStreamFromPath(string path)
         {
-            FileStream fren = null;
+            FileStream stream = null;
 
-            if (!FileStreams.TryGetValue(path, out fren))
+            if (!FileStreams.TryGetValue(path, out stream))
             {
                 lock (syncRoot)
                 {
-                    if (!FileStreams.TryGetValue(path, out fren))
+                    if (!FileStreams.TryGetValue(path, out stream))
                     {
-                        fren = new FileStream(path, FileMode.Append, FileAccess.Write);
-                        FileStreams.Add(path, fren);
+                        stream = new FileStream(path, FileMode.Append, FileAccess.Write);
+                        FileStreams.Add(path, stream);
                     }
                 }
             }
 
-            return fren;
+            return stream;
         }
         
 
@@ -337,8 +337,8 @@ namespace ZalvoVel.Logging
 
                             int prevMaxCommercialIntent = Int32.Parse(temp["heighestcommercialintent"]);
 
-                            int prevMaxCommentSpamProb = Int32.Parse(temp["lowestcommentspamprob"]);
-                            int prevMinCommentSpamProb = Int32.Parse(temp["highestcommentspamprob"]);
+                            int prevMinCommentSpamProb = Int32.Parse(temp["lowestcommentspamprob"]);
+                            int prevMaxCommentSpamProb = Int32.Parse(temp["highestcommentspamprob"]);
 
 
                             temp["besttrust"] = Math.Max(prevMaxTrust, trust).ToString();
@@ -346,9 +346,8 @@ namespace ZalvoVel.Logging
                             temp["bestlinktrust"] = Math.Max(prevMaxLinkTrust, linktrust).ToString();
                             if (prevMinLinkTrust > linktrust && prevMinLinkTrust >= 0) temp["worstlinktrust"] = linktrust.ToString(); //check min
                             temp["heighestcommercialintent"] = Math.Max(prevMaxCommercialIntent, commercialintent).ToString();
-                            // prevMinCommentSpamProb holds the highest so far, prevMaxCommentSpamProb the lowest.
-                            temp["highestcommentspamprob"] = Math.Max(prevMinCommentSpamProb, commentspaminst).ToString();
-                            temp["lowestcommentspamprob"] = Math.Min(prevMaxCommentSpamProb, commentspaminst).ToString();
+                            temp["highestcommentspamprob"] = Math.Max(prevMaxCommentSpamProb, commentspaminst).ToString();
+                            temp["lowestcommentspamprob"] = Math.Min(prevMinCommentSpamProb, commentspaminst).ToString();
 
                             temp["worstquality"] = Math.Min(prevMinQuality, quality).ToString();
                             temp["bestquality"] = Math.Max(prevMaxQuality, quality).ToString();

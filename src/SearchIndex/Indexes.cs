@@ -39,7 +39,7 @@ namespace ZalvoVel.SearchIndex
         public static TimeSpan BulkLoadTimeSpan = new TimeSpan();
         public static DateTime InitTime = new DateTime(0);
         public static DateTime EndTime = new DateTime(0);
-        public static bool Bnited = false;
+        public static bool Inited = false;
         public static object SyncRoot = new object();
         public static string CurrentActivity = "Initing";
         public static DataTable ErrorsTable = new DataTable();
@@ -62,7 +62,7 @@ namespace ZalvoVel.SearchIndex
                 System.Threading.Thread.Sleep(1000);
             }
             bCancelLoad = false;
-            Bnited = false;
+            Inited = false;
             InitResources();
         }
 
@@ -70,20 +70,20 @@ namespace ZalvoVel.SearchIndex
         {
             try
             {
-                // Double-checked under SyncRoot so concurrent callers load only once. Bnited is
+                // Double-checked under SyncRoot so concurrent callers load only once. Inited is
                 // set before loading, so a failed load is not retried until Reload clears it.
-                if (!Indexes.Bnited)
+                if (!Indexes.Inited)
                 {
                     lock (Indexes.SyncRoot)
                     {
-                        if (!Indexes.Bnited)
+                        if (!Indexes.Inited)
                         {
 
                             ErrorsTable = new DataTable();
                             ErrorsTable.Columns.Add("message");
                             ErrorsTable.Columns.Add("stack trace");
                             ErrorsTable.Columns.Add("meta info");
-                            Indexes.Bnited = true;
+                            Indexes.Inited = true;
                             Indexes.EndTime = new DateTime(0);
                             Indexes.InitTime = DateTime.Now;
                             Indexes.CurrentActivity = "Loading Dictionaries";

@@ -59,7 +59,7 @@ namespace ZalvoVel.SearchIndex
             bCancelLoad = true;
             while (CurrentActivity == "Loading Dictionaries")
             {
-                System.Threading.Thread.Sleep(1000);
+                System.Threading.Thread.Sleep(UpdateIntervalMilliseconds);
             }
             bCancelLoad = false;
             Inited = false;

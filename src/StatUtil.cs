@@ -204,14 +204,13 @@ namespace ZalvoVel
                     sb.Append("\"");
                     sb.Append(dt.Columns[j].ColumnName);
                     sb.Append("\":\"");
-                    // Only the XMLDefinition column of the "ownerdata" table also turns single
-                    // quotes into "&quot;". Other values get backslash, double-quote, line break
-                    // and tab escaping.
+                    // Values get backslash, double-quote, line break and tab escaping. Only the
+                    // XMLDefinition column of the "ownerdata" table also turns single quotes into
+                    // "&quot;".
+                    string value = dt.Rows[i][j].ToString().Replace("\\", "\\\\").Replace("\"", @"\""").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
                     if (dt.TableName == "ownerdata" && dt.Columns[j].ColumnName == "XMLDefinition")
-                    {
-                        sb.Append(dt.Rows[i][j].ToString().Replace("\\", "\\\\").Replace("\"", @"\""").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t").Replace("'", "&quot;"));
-                    }
-                    else sb.Append(dt.Rows[i][j].ToString().Replace("\\", "\\\\").Replace("\"", @"\""").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t"));
+                        value = value.Replace("'", "&quot;");
+                    sb.Append(value);
 
                     sb.Append("\"");
                     if (j < dt.Columns.Count - 1)
@@ -308,11 +307,7 @@ namespace ZalvoVel
 
         public static string SafeForOneLineScriptString(string s)
         {
-            string res = s.Replace("\\", "\\\\").Replace("\r", "\\r");
-            res = res.Replace("\n", "\\n");
-            res = res.Replace("\"", "\\\"");
-            res = res.Replace("'", "\\'");
-            return res;
+            return SafeForOneLineScript(s);
         }
 
         public static string SafeForOneLineScript(string s)

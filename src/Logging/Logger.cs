@@ -156,20 +156,15 @@ namespace ZalvoVel.Logging
                 GetFileStreamFromPath(path).Write(bytes2, 0, bytes2.Length);
             }
         }
+        // This and GetPathFromSessionid are called only by LogValidation, which holds syncRoot.
         private static FileStream GetFileStreamFromPath(string path)
         {
             FileStream stream = null;
 
             if (!FileStreams.TryGetValue(path, out stream))
             {
-                lock (syncRoot)
-                {
-                    if (!FileStreams.TryGetValue(path, out stream))
-                    {
-                        stream = new FileStream(path, FileMode.Append, FileAccess.Write);
-                        FileStreams.Add(path, stream);
-                    }
-                }
+                stream = new FileStream(path, FileMode.Append, FileAccess.Write);
+                FileStreams.Add(path, stream);
             }
 
             return stream;
@@ -182,40 +177,33 @@ namespace ZalvoVel.Logging
 
             if (lastBuildDirectory != current.ToString("yyyyMMddHH"))
             {
-                lock (syncRoot)
+                if (!Directory.Exists(basepath + "\\" + current.Year))
                 {
-                    if (lastBuildDirectory != current.ToString("yyyyMMddHH"))
-                    {
-
-                        if (!Directory.Exists(basepath + "\\" + current.Year))
-                        {
-                            Directory.CreateDirectory(basepath + "\\" + current.Year);
-                        }
-
-                        if (!Directory.Exists(basepath + "\\" + current.Year + "\\" + current.Month))
-                        {
-                            Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month);
-                        }
-
-                        if (!Directory.Exists(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day))
-                        {
-                            Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day);
-                        }
-
-                        if (!Directory.Exists(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day))
-                        {
-                            Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day);
-                        }
-
-                        if (!Directory.Exists(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day + "\\" + current.Hour))
-                        {
-                            Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day + "\\" + current.Hour);
-                        }
-
-                        // Set once the folders exist, so no other thread skips ahead of them.
-                        lastBuildDirectory = current.ToString("yyyyMMddHH");
-                    }
+                    Directory.CreateDirectory(basepath + "\\" + current.Year);
                 }
+
+                if (!Directory.Exists(basepath + "\\" + current.Year + "\\" + current.Month))
+                {
+                    Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month);
+                }
+
+                if (!Directory.Exists(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day))
+                {
+                    Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day);
+                }
+
+                if (!Directory.Exists(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day))
+                {
+                    Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day);
+                }
+
+                if (!Directory.Exists(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day + "\\" + current.Hour))
+                {
+                    Directory.CreateDirectory(basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day + "\\" + current.Hour);
+                }
+
+                // Set once the folders exist.
+                lastBuildDirectory = current.ToString("yyyyMMddHH");
             }
 
             return basepath + "\\" + current.Year + "\\" + current.Month + "\\" + current.Day + "\\" + current.Hour + "\\" + current.ToString("mm") + ".txt";
